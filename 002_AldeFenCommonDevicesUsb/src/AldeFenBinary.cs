@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using log4net;
 using System.Globalization;
 using AldeFen.Common.Devices.Usb.Interfaces.MsgCodes;
+using MsgCodes = AldeFen.Common.Devices.Usb.Interfaces.MsgCodes;
 
 namespace AldeFen.Common.Devices.Usb
 {
@@ -248,8 +249,8 @@ namespace AldeFen.Common.Devices.Usb
 
                 var bytes = ProcessInputReports(() =>
                 {
-                    SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_RPFLASH_V2, DefaultTimeout, payload);
-                    var response = ReadBootLoaderResponse(BootLoaderMessageCode.BOOT_CMD_RPFLASH_V2, DefaultTimeout);
+                    SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_READFLASH, DefaultTimeout, payload);
+                    var response = ReadBootLoaderResponse(BootLoaderMessageCode.BOOT_CMD_READFLASH, DefaultTimeout);
                     if (response == null)
                     {
                         return null;
@@ -342,7 +343,7 @@ namespace AldeFen.Common.Devices.Usb
             DeviceChangedHandler handler = (p, t) =>
             {
                 _log.Debug("AutoResetEvent device changed: " + t);
-                if (t == DeviceChangeType.DeviceConnected)
+                if (t == DeviceChangeType.DeviceAdded)
                 {
                     deviceReconnect.Set();
                 }
@@ -389,7 +390,7 @@ namespace AldeFen.Common.Devices.Usb
         {
             return (String)ProcessInputReports(() =>
             {
-                BootLoaderResponse response = SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_SERIAL_ID, true,
+                BootLoaderResponse response = SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_IMEI, true,
                                                                     DefaultTimeout);
                 if (response != null && response.Data != null && response.Data.Length == 16)
                 {
@@ -448,7 +449,7 @@ namespace AldeFen.Common.Devices.Usb
 
         public bool Shutdown()
         {
-            return (SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_GANYMEDE_OFF, true, DefaultTimeout) != null);
+            return (SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_SHUTDOWN, true, DefaultTimeout) != null);
         }
 
         public bool AckPing()
@@ -605,7 +606,7 @@ namespace AldeFen.Common.Devices.Usb
                             howMuch = 256;
                             byte[] data = new byte[howMuch + 12];
 
-                            SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_BACKLIGHT_2, timeoutMS);
+                            SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_WRITE, timeoutMS);
 
                             uint actuallyWrote = Math.Min(howMuch, (uint)(block.Data.Length - offset));
                             Array.Copy(block.Data, offset, data, 8, actuallyWrote);
@@ -687,7 +688,7 @@ namespace AldeFen.Common.Devices.Usb
                     }
                 }
 
-                SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_FLASH_DONE, timeoutMS);
+                SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_EOF, timeoutMS);
                 return true;
             });
         }

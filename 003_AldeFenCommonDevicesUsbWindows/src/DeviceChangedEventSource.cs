@@ -105,11 +105,11 @@ namespace AldeFen.Common.Devices.Usb.Windows
 					switch ((Int32)m.WParam)
 					{
 						case (int)Win32.DBT.DBT_DEVICEARRIVAL:
-							_DeviceChange(deviceInterface.dbcc_name, DeviceChangeType.Added);
+							_DeviceChange(deviceInterface.dbcc_name, DeviceChangeType.DeviceAdded);
 							break;
 
 						case (int)Win32.DBT.DBT_DEVICEREMOVECOMPLETE:
-							_DeviceChange(deviceInterface.dbcc_name, DeviceChangeType.Removed);
+							_DeviceChange(deviceInterface.dbcc_name, DeviceChangeType.DeviceRemoved);
 							break;
 					}
 				}

@@ -308,7 +308,7 @@ GardaTo.Strings.CollarInstallFailedCaption, CustomMessageBox.Type.OneButton, Gar
 
     private void OnCollarConnected(string name, DeviceChangeType type)
     {
-      if (type == DeviceChangeType.DeviceArrival)
+      if (type == DeviceChangeType.DeviceAdded)
       {
         if (name.Contains(_CollarCDCVidPid))
         {

@@ -169,7 +169,7 @@ namespace GardaTo
             {
                 try
                 {
-                    if (type == DeviceChangeType.DEVICE_ARRIVAL)
+                    if (type == DeviceChangeType.DeviceAdded)
                     {
                         // Shown first because the wait loop below can block for a long time.
                         TekCurrentVersion = Strings.TekHitConnectCaption;

@@ -1,0 +1,6 @@
+#!/usr/bin/env bash
+# Builds every project and runs all tests (see README).
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet build GardaTo.sln
+dotnet test GardaTo.sln --no-build
