@@ -1,6 +1,7 @@
 using System.Linq;
 
 using AldeFen.Common.Devices.Usb.Interfaces;
+using AldeFen.Common.Devices.Usb.Interfaces.MsgCodes;
 
 namespace AldeFen.Common.Devices.Usb.Windows
 {
@@ -16,7 +17,7 @@ namespace AldeFen.Common.Devices.Usb.Windows
 				Device.DevicesPresent()
 					.Cast<IDevice>()
 					.Union(SocketUSB.DevicesPresent().Cast<IDevice>())
-					.Where(x => x.VendorID == 0x1153 && x.ProductID == 0x0300)
+					.Where(x => x.VendorID == DeviceInfoConstants.AldeFenVendorID && x.ProductID == DeviceInfoConstants.InReach2ProductID)
 					.ToArray();
 		}
 

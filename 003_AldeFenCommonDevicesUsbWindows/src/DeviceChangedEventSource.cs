@@ -86,7 +86,7 @@ namespace AldeFen.Common.Devices.Usb.Windows
 			_Context.Dispose();
 		}
 
-		protected override void WndProc(ref Message m)
+		protected override void WndProc(ref System.Windows.Forms.Message m)
 		{
 			// check for USB device event
 			if ((m.Msg == Win32.WindowsMessage.WM_DEVICECHANGE) &&
