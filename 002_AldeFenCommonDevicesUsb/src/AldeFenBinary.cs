@@ -449,7 +449,7 @@ namespace AldeFen.Common.Devices.Usb
 
         public bool Shutdown()
         {
-            return (SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_SHUTDOWN, true, DefaultTimeout) != null);
+            return (bool)ProcessInputReports(() => SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_SHUTDOWN, true, DefaultTimeout) != null);
         }
 
         public bool AckPing()

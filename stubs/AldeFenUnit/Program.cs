@@ -87,15 +87,18 @@ namespace AldeFenUnit
             Console.WriteLine("shut down");
         }
 
-        /// <summary>Drops every connection and comes back in the given mode.</summary>
-        static void Reboot(bool bootMode)
+        /// <summary>
+        /// After 200 ms, drops every connection and comes back in the given mode, or stays off.
+        /// </summary>
+        static void Reboot(bool bootMode, bool shutDown = false)
         {
-            Console.WriteLine("reboot");
+            Console.WriteLine(shutDown ? "shutting down" : "reboot");
             new Thread(() =>
             {
                 Thread.Sleep(200);
                 BootMode = bootMode;
                 PingAcked = false;
+                ShuttingDown = shutDown;
                 Listener.Stop();
             }).Start();
         }
@@ -464,8 +467,7 @@ namespace AldeFenUnit
                         break;
                     case Boot.BOOT_CMD_SHUTDOWN:
                         Reply(code, null);
-                        ShuttingDown = true;
-                        Listener.Stop();
+                        Reboot(true, true);
                         break;
                 }
             }
