@@ -14,7 +14,7 @@ namespace GardaTo.Tests
     /// </summary>
     public class CollarTests
     {
-        static StandIn Collar(params string[] args)
+        internal static StandIn Collar(params string[] args)
         {
             return new StandIn("Collar.exe", SocketUSB.DevicesVariable,
                 new[] { "--firmware", StandIn.Data("collar-1.4.hex") }.Concat(args).ToArray());

@@ -23,12 +23,19 @@ namespace GardaTo.Tests
         public readonly int Port;
 
         public StandIn(string exe, string variable, params string[] args)
+            : this("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe), "listening", args)
+        {
+            Environment.SetEnvironmentVariable(variable, "TCP://127.0.0.1:" + Port);
+        }
+
+        /// <summary>Runs program with the script or assembly, a free port, then args.</summary>
+        public StandIn(string program, string script, string ready, string[] args)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "\" " + Port + " " + string.Join(" ", args))
+            var info = new ProcessStartInfo(program, "\"" + script + "\" " + Port + " " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -36,8 +43,13 @@ namespace GardaTo.Tests
             _process = Process.Start(info);
             _process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_output) _output.Add(e.Data); };
             _process.BeginOutputReadLine();
-            WaitFor("listening");
-            Environment.SetEnvironmentVariable(variable, "TCP://127.0.0.1:" + Port);
+            WaitFor(ready);
+        }
+
+        /// <summary>The repository's folder.</summary>
+        public static string Root
+        {
+            get { return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../..")); }
         }
 
         public string[] Output { get { lock (_output) return _output.ToArray(); } }

@@ -32,12 +32,12 @@ namespace GardaTo
             ClientSize = new Size(360, 120);
 
             Controls.Add(new Label { Text = text, Bounds = new Rectangle(12, 12, 336, 60) });
-            var first = new Button { Text = buttons[0], DialogResult = type == Type.OneButton ? DialogResult.OK : DialogResult.Yes, Bounds = new Rectangle(type == Type.OneButton ? 248 : 128, 82, 100, 26) };
+            var first = new Button { Text = buttons[0], DialogResult = type == Type.OneButton ? DialogResult.OK : DialogResult.Yes, Bounds = new Rectangle(type == Type.OneButton ? 208 : 60, 82, 140, 26) };
             Controls.Add(first);
             AcceptButton = first;
             if (type == Type.TwoButton)
             {
-                var second = new Button { Text = buttons[1], DialogResult = DialogResult.No, Bounds = new Rectangle(248, 82, 100, 26) };
+                var second = new Button { Text = buttons[1], DialogResult = DialogResult.No, Bounds = new Rectangle(208, 82, 140, 26) };
                 Controls.Add(second);
                 CancelButton = second;
             }
