@@ -71,12 +71,10 @@ namespace AldeFenUnit
                 {
                     while (true)
                     {
-                        var connection = new Connection(Listener.AcceptTcpClient());
-                        lock (Lock) Connections.Add(connection);
-                        new Thread(connection.Run) { IsBackground = true }.Start();
+                        new Thread(new Connection(Listener.AcceptTcpClient()).Run) { IsBackground = true }.Start();
                     }
                 }
-                catch (SocketException) { }
+                catch (Exception) { }
                 lock (Lock)
                 {
                     foreach (var c in Connections) c.Client.Close();
@@ -175,19 +173,14 @@ namespace AldeFenUnit
             {
                 Client = client;
                 Stream = client.GetStream();
-                byte[] hello = new byte[10];
-                BitConverter.GetBytes(DeviceInfoConstants.AldeFenVendorID).CopyTo(hello, 0);
-                BitConverter.GetBytes(DeviceInfoConstants.InReach2ProductID).CopyTo(hello, 2);
-                BitConverter.GetBytes((ushort)0x0100).CopyTo(hello, 4);
-                BitConverter.GetBytes((ushort)ReportLength).CopyTo(hello, 6);
-                BitConverter.GetBytes((ushort)ReportLength).CopyTo(hello, 8);
-                SocketUSB.WriteFrame(Stream, hello);
             }
 
             public void Run()
             {
                 try
                 {
+                    Hello();
+                    lock (Lock) Connections.Add(this);
                     byte[] report;
                     while ((report = SocketUSB.ReadFrame(Stream)) != null)
                     {
@@ -201,6 +194,17 @@ namespace AldeFenUnit
                 catch (Exception) { }
                 lock (Lock) Connections.Remove(this);
                 Client.Close();
+            }
+
+            void Hello()
+            {
+                byte[] hello = new byte[10];
+                BitConverter.GetBytes(DeviceInfoConstants.AldeFenVendorID).CopyTo(hello, 0);
+                BitConverter.GetBytes(DeviceInfoConstants.InReach2ProductID).CopyTo(hello, 2);
+                BitConverter.GetBytes((ushort)0x0100).CopyTo(hello, 4);
+                BitConverter.GetBytes((ushort)ReportLength).CopyTo(hello, 6);
+                BitConverter.GetBytes((ushort)ReportLength).CopyTo(hello, 8);
+                lock (this) SocketUSB.WriteFrame(Stream, hello);
             }
 
             /// <summary>Sends data as input reports: report ID, 0x20, length, up to 61 bytes.</summary>
