@@ -12,13 +12,14 @@ namespace GardaTo.Properties
         public static Settings Default { get { return defaultInstance; } }
 
         /// <summary>
-        /// Reads every setting before saving: Mono writes a setting that was never read as empty.
+        /// Sets every setting again before saving: Mono writes a setting that was never set as
+        /// empty.
         /// </summary>
         public override void Save()
         {
             foreach (SettingsProperty property in Properties)
             {
-                object value = this[property.Name];
+                this[property.Name] = this[property.Name];
             }
             base.Save();
         }

@@ -314,6 +314,7 @@ namespace GardaTo
                     });
             RemovableInserted.EventArrived += new EventArrivedEventHandler(USBEventArrived_Creation);
             RemovableInserted.Start();
+            _DeviceChanged.DeviceChange += OnTekConnected;
         }
 
         /// <summary>
