@@ -301,5 +301,109 @@ namespace GardaTo.Tests
                 Assert.StartsWith(Strings.CollarUpdaterCaption, dialog);
             }
         }
+
+        static readonly string Handheld = Path.Combine(StandIn.Root, "stubs/out/handheld");
+
+        /// <summary>Plugs the handheld stand-in in, or takes it out, in this process's WMI file.</summary>
+        static void Plug(params string[] args)
+        {
+            var info = new ProcessStartInfo("bash", Path.Combine(StandIn.Root, "stubs/handheld.sh") + " " + string.Join(" ", args)) { UseShellExecute = false };
+            Process.Start(info).WaitForExit();
+        }
+
+        static string[] StatusFiles()
+        {
+            return Directory.GetFiles(Path.Combine(Handheld, "userdata/.sync/status")).OrderBy(f => File.GetLastWriteTimeUtc(f)).ThenBy(f => f).ToArray();
+        }
+
+        [Fact]
+        public void PluggingInTheHandheldShowsItsVersionsEnablesUpdateAndWritesDontDisconnect()
+        {
+            Environment.SetEnvironmentVariable("WMI_DESCRIPTION", Path.GetTempFileName());
+            Plug("unplug");
+            Directory.CreateDirectory(Path.Combine(Handheld, "userdata/.sync/status"));
+            Array.ForEach(StatusFiles(), File.Delete);
+            Settings.Default.LastDLAppVersion = "1.4.2";
+            Settings.Default.LastDLFirmwareVersion = "2.1.0";
+            var changes = new List<string>();
+            var tek = Tek2DeviceChange.GetInstance();
+            tek.TekChanged += (type, update) => { lock (changes) changes.Add(type + ":" + update); };
+            tek.TekInstallTypeChanged += type => { lock (changes) changes.Add("Type:" + type); };
+            tek.StartListening();
+
+            Plug("plug", "2.0.0", "1.4.0");
+            WaitUntil(() => Seen(changes, "TekCurrent:1.4.0/2.0.0"));
+            Assert.Contains("TekInstall:True", changes);
+            Assert.Contains("Type:Firmware", changes);
+            Assert.Equal(Path.Combine(Handheld, "tek2") + "\\", Tek2DeviceChange.Tek._Tek2Path);
+            Assert.Equal("1", File.ReadAllText(StatusFiles().Last()).Trim());
+            Plug("unplug");
+        }
+
+        [Fact]
+        public void UpdateCopiesTheDownloadedPackageOntoTheHandheld()
+        {
+            using (Web())
+            {
+                Settings.Default.LastDLAppVersion = "1.4.2";
+                string package = VersionCheck.GetDLPath(VersionCheck.Type.App);
+                Directory.CreateDirectory(Path.GetDirectoryName(package));
+                File.WriteAllBytes(package, Enumerable.Range(0, 3000000).Select(i => (byte)i).ToArray());
+                Plug("plug");
+                string target = Path.Combine(Handheld, "tek2/updateApp1.4.2.zip");
+                File.WriteAllText(target, "an older package");
+                Tek2DeviceChange.Tek = new Tek2Device(Path.Combine(Handheld, "tek2") + "\\", Path.Combine(Handheld, "userdata") + "\\");
+
+                var updater = new Tek20Updater(Ui);
+                updater.TekInstallTypeChanged(Tek20Updater.UpdateType.App);
+                updater.ApplyUpdate();
+                var dialog = Click(Strings.DoneButtonLabel).Result;
+                Assert.StartsWith(Strings.TekFirmwareUpdaterCaption, dialog);
+                Assert.Equal(File.ReadAllBytes(package), File.ReadAllBytes(target));
+                Assert.Empty(Directory.GetFiles(Handheld, "_tmp_file_update_pkg.zip", SearchOption.AllDirectories));
+            }
+        }
+
+        [Fact]
+        public void TheInstalledVersionsChooseTheUpdateFirmwareFirst()
+        {
+            Settings.Default.LastDLAppVersion = "1.4.2";
+            Settings.Default.LastDLFirmwareVersion = "2.1.0";
+            var tek = Tek2DeviceChange.GetInstance();
+            var changes = new List<string>();
+            tek.TekChanged += (type, update) => { if (type == Tek2DeviceChange.TekRefreshType.TekInstall) changes.Add(update.ToString()); };
+            tek.TekInstallTypeChanged += type => changes.Add(type.ToString());
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) + "/";
+            Directory.CreateDirectory(folder + ".sync");
+
+            Assert.Equal(Strings.UnknownVersion, tek.readVersion(folder));
+            File.WriteAllText(folder + ".sync/versions", " \n");
+            Assert.Equal(Strings.UnknownVersion, tek.readVersion(folder));
+            File.WriteAllText(folder + ".sync/versions", "2.0.0\r\n1.4.0\r\n");
+            Assert.Equal("1.4.0/2.0.0", tek.readVersion(folder));
+            File.WriteAllText(folder + ".sync/versions", "2.1.0\n1.4.0\n");
+            Assert.Equal("1.4.0/2.1.0", tek.readVersion(folder));
+            File.WriteAllText(folder + ".sync/versions", "2.1.0\n1.4.2\n");
+            Assert.Equal("1.4.2/2.1.0", tek.readVersion(folder));
+            Assert.Equal(new[] { "True", "Firmware", "True", "Firmware", "True", "Firmware", "True", "App", "False" }, changes);
+        }
+
+        [Fact]
+        public void StatusFilesAreNumberedInTurn()
+        {
+            Plug("plug");
+            Array.ForEach(StatusFiles(), File.Delete);
+            Tek2DeviceChange.Tek = new Tek2Device(Path.Combine(Handheld, "tek2") + "\\", Path.Combine(Handheld, "userdata") + "\\");
+            var tek = Tek2DeviceChange.GetInstance();
+            tek.WriteToStatus(Tek2DeviceChange.TekStatus.DontDisconnect);
+            tek.WriteToStatus(Tek2DeviceChange.TekStatus.SafeToDisconnect);
+
+            var files = StatusFiles().Select(Path.GetFileName).ToArray();
+            Assert.Equal(2, files.Length);
+            var numbers = files.Select(f => System.Text.RegularExpressions.Regex.Match(f, @"^[0-9a-f-]{36}-(\d+)\.ssf$")).ToArray();
+            Assert.All(numbers, m => Assert.True(m.Success));
+            Assert.Equal(int.Parse(numbers[0].Groups[1].Value) + 1, int.Parse(numbers[1].Groups[1].Value));
+            Assert.Equal(new[] { "1", "2" }, StatusFiles().Select(f => File.ReadAllText(f).Trim()));
+        }
     }
 }
