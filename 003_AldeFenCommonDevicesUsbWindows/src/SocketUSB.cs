@@ -259,6 +259,18 @@ namespace AldeFen.Common.Devices.Usb.Windows
 			}
 		}
 
+		/// <summary>
+		/// The unit's side of the hello: its IDs, version number and report lengths.
+		/// </summary>
+		public static void WriteHello(Stream stream, ushort vendorID, ushort productID, ushort versionNumber, ushort inputReportLength, ushort outputReportLength)
+		{
+			byte[] hello = new byte[10];
+			ushort[] fields = { vendorID, productID, versionNumber, inputReportLength, outputReportLength };
+			for (int i = 0; i < fields.Length; i++)
+				BitConverter.GetBytes(fields[i]).CopyTo(hello, i * 2);
+			WriteFrame(stream, hello);
+		}
+
 		public static void WriteFrame(Stream stream, byte[] data)
 		{
 			byte[] frame = new byte[data.Length + 2];

@@ -179,7 +179,7 @@ namespace AldeFenUnit
             {
                 try
                 {
-                    Hello();
+                    lock (this) SocketUSB.WriteHello(Stream, DeviceInfoConstants.AldeFenVendorID, DeviceInfoConstants.InReach2ProductID, 0x0100, ReportLength, ReportLength);
                     lock (Lock) Connections.Add(this);
                     byte[] report;
                     while ((report = SocketUSB.ReadFrame(Stream)) != null)
@@ -194,17 +194,6 @@ namespace AldeFenUnit
                 catch (Exception) { }
                 lock (Lock) Connections.Remove(this);
                 Client.Close();
-            }
-
-            void Hello()
-            {
-                byte[] hello = new byte[10];
-                BitConverter.GetBytes(DeviceInfoConstants.AldeFenVendorID).CopyTo(hello, 0);
-                BitConverter.GetBytes(DeviceInfoConstants.InReach2ProductID).CopyTo(hello, 2);
-                BitConverter.GetBytes((ushort)0x0100).CopyTo(hello, 4);
-                BitConverter.GetBytes((ushort)ReportLength).CopyTo(hello, 6);
-                BitConverter.GetBytes((ushort)ReportLength).CopyTo(hello, 8);
-                lock (this) SocketUSB.WriteFrame(Stream, hello);
             }
 
             /// <summary>Sends data as input reports: report ID, 0x20, length, up to 61 bytes.</summary>

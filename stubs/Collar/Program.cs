@@ -65,13 +65,7 @@ namespace Collar
             var stream = client.GetStream();
             try
             {
-                byte[] hello = new byte[10];
-                BitConverter.GetBytes(Comm.VendorID).CopyTo(hello, 0);
-                BitConverter.GetBytes(Comm.ProductID).CopyTo(hello, 2);
-                BitConverter.GetBytes((ushort)0x0100).CopyTo(hello, 4);
-                BitConverter.GetBytes((ushort)ReportLength).CopyTo(hello, 6);
-                BitConverter.GetBytes((ushort)ReportLength).CopyTo(hello, 8);
-                SocketUSB.WriteFrame(stream, hello);
+                SocketUSB.WriteHello(stream, Comm.VendorID, Comm.ProductID, 0x0100, ReportLength, ReportLength);
                 byte[] report;
                 while ((report = SocketUSB.ReadFrame(stream)) != null)
                 {
