@@ -74,11 +74,14 @@ namespace Collar
                     byte[] input = new byte[ReportLength];
                     input[1] = report[1];
                     reply.CopyTo(input, 2);
+                    // A reset drops the connections open when it came, not those made after it.
+                    TcpClient[] open;
+                    lock (Clients) open = Clients.ToArray();
                     SocketUSB.WriteFrame(stream, input);
                     if (report[1] == Comm.CMD_RESET)
                     {
                         Console.WriteLine("reset, version {0}.{1}", Flash[VersionAddress], Flash[VersionAddress + 1]);
-                        lock (Clients) Clients.ForEach(c => c.Close());
+                        Array.ForEach(open, c => c.Close());
                     }
                 }
             }
