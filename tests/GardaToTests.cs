@@ -153,9 +153,10 @@ namespace GardaTo.Tests
         {
             Settings.Default.AgreedToLicense = false;
             LodgeAppNoMap window = null;
-            Ui.BeginInvoke((Action)(() => { window = new LodgeAppNoMap(); window.Show(); }));
+            var shown = Ui.BeginInvoke((Action)(() => { window = new LodgeAppNoMap(); window.Show(); }));
             Assert.Contains(Strings.LicenseText, Click(Strings.DeclineButtonText).Result);
             WaitUntil(() => OnUi(() => window.IsDisposed));
+            Ui.EndInvoke(shown);
             Assert.False(Settings.Default.AgreedToLicense);
         }
 

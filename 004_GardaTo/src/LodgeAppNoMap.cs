@@ -284,7 +284,9 @@ namespace GardaTo
 		private void LodgeAppNoMap_Shown(object sender, EventArgs e)
 		{
 			// Shown comes after the window handle exists, so the Invoke calls from the listener
-			// threads have a target.
+			// threads have a target. A form that Load disposed (licence declined) starts nothing.
+			if (IsDisposed)
+				return;
 			_TekChange.StartListening();
 			_CollarUpdater.StartListening();
 			_Checker.Check();
