@@ -2,14 +2,16 @@
 # Stand-in for the TEK 2.0 handheld (README, "Stand-ins"): its two drives are the folders
 # stubs/out/handheld/tek2 and stubs/out/handheld/userdata (with .sync/versions, the firmware
 # version then the app version, and .sync/status), and its USB hub, controller, storage, disk,
-# partition and logical-disk entries are the WMI stand-in's description file.
+# partition and logical-disk entries are the WMI stand-in's description file. HANDHELD_ROOT, if
+# set, is another folder for the two drives.
 #   handheld.sh plug [FIRMWARE APP]   plugs it in (default 2.0.0 and 1.4.0)
-#   handheld.sh unplug                takes it out
+#   handheld.sh unplug                takes it out: its drives are gone
 set -euo pipefail
-root=$(cd "$(dirname "$0")" && pwd)/out/handheld
-wmi=${WMI_DESCRIPTION:-$(dirname "$root")/wmi.txt}
+root=${HANDHELD_ROOT:-$(cd "$(dirname "$0")" && pwd)/out/handheld}
+wmi=${WMI_DESCRIPTION:-$(cd "$(dirname "$0")" && pwd)/out/wmi.txt}
 if [ "${1:-}" = unplug ]; then
   : > "$wmi"
+  rm -rf "$root"
   exit 0
 fi
 mkdir -p "$root/tek2" "$root/userdata/.sync/status"

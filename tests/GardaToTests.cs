@@ -213,7 +213,7 @@ namespace GardaTo.Tests
         [Fact]
         public void DownloadedVersionsAreKeptAndNotDownloadedAgain()
         {
-            using (Web())
+            using (var web = Web())
             {
                 var changes = new List<string>();
                 Check(changes);
@@ -222,6 +222,9 @@ namespace GardaTo.Tests
                 Assert.Equal("2.1.0", Settings.Default.LastDLFirmwareVersion);
                 Assert.Equal("1.4.2", VersionCheck.GetDLVersion(VersionCheck.Type.App, true).ToString());
 
+                // .NET's limit for a host other than this machine: the four version reads give
+                // their connections back.
+                ServicePointManager.FindServicePoint(new Uri("http://127.0.0.1:" + web.Port + "/")).ConnectionLimit = 2;
                 changes.Clear();
                 Check(changes);
                 WaitUntil(() => Seen(changes, "CollarCancelDL:False"));
@@ -233,7 +236,16 @@ namespace GardaTo.Tests
                 File.Delete(VersionCheck.GetDLPath(VersionCheck.Type.Collar));
                 changes.Clear();
                 Check(changes);
-                WaitUntil(() => Seen(changes, "CollarUpdate:" + Strings.DeviceTableDownloadComplete));
+                WaitUntil(() => Seen(changes, "CollarUpdate:" + Strings.DeviceTableDownloadComplete) && Seen(changes, "CollarCancelDL:False"));
+
+                // A download that fails is not kept as the downloaded version.
+                Settings.Default.LastDLCollarVersion = "1.4";
+                File.Delete(Path.Combine(VersionCheck.DownloadHome, "web/collar-1.5.zip"));
+                changes.Clear();
+                Check(changes);
+                WaitUntil(() => Seen(changes, "CollarCancelDL:False"));
+                Assert.Equal("1.4", Settings.Default.LastDLCollarVersion);
+                lock (changes) Assert.DoesNotContain("CollarUpdate:" + Strings.DeviceTableDownloadComplete, changes);
             }
         }
 
@@ -331,6 +343,22 @@ namespace GardaTo.Tests
             tek.TekChanged += (type, update) => { lock (changes) changes.Add(type + ":" + update); };
             tek.TekInstallTypeChanged += type => { lock (changes) changes.Add("Type:" + type); };
             tek.StartListening();
+
+            // A handheld taken out before its versions file appears ends the wait for it.
+            var stdout = Console.Out;
+            var console = new StringWriter();
+            Console.SetOut(console);
+            string other = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Environment.SetEnvironmentVariable("HANDHELD_ROOT", other);
+            Plug("plug");
+            File.Delete(Path.Combine(other, "userdata/.sync/versions"));
+            WaitUntil(() => Tek2DeviceChange.Tek != null && Tek2DeviceChange.Tek._UserdataPath.StartsWith(other));
+            Plug("unplug");
+            Environment.SetEnvironmentVariable("HANDHELD_ROOT", null);
+            WaitUntil(() => console.ToString().Contains("Found userdata folder."));
+            Console.SetOut(stdout);
+            // The WMI stand-in polls every 2 s: it sees the handheld gone before it comes back.
+            Thread.Sleep(3000);
 
             Plug("plug", "2.0.0", "1.4.0");
             WaitUntil(() => Seen(changes, "TekCurrent:1.4.0/2.0.0"));

@@ -90,7 +90,14 @@ namespace GardaTo
           // fall back to the downloaded archive. Only the archive's first entry is read.
           _FileBrowserFile = null;
         }
-        return new StreamReader(zip.FirstOrDefault().OpenReader());
+        // The entry is read into memory so the archive can be closed before the firmware loads.
+        using (zip)
+        {
+          var firmware = new MemoryStream();
+          zip.FirstOrDefault().Extract(firmware);
+          firmware.Position = 0;
+          return new StreamReader(firmware);
+        }
       }
     }
 
@@ -193,9 +200,10 @@ namespace GardaTo
         new ManagementObjectSearcher("SELECT * FROM Win32_SerialPort WHERE PnPDeviceID='USB\\" + @"\" + "VID_2328&PID_03F2" + @"\\" + escapedSerial + "'").Get();
       foreach (ManagementObject port in ports)
       {
+        SerialPort p = null;
         try
         {
-          SerialPort p = new SerialPort(port["DeviceID"].ToString());
+          p = new SerialPort(port["DeviceID"].ToString());
           p.NewLine = "\r\n";
           p.Open();
           // This command switches the collar into update mode. A port that fails to open or write
@@ -205,6 +213,7 @@ namespace GardaTo
         }
         catch(Exception)
         {
+          if (p != null) p.Close();
         }
       }
       
@@ -234,6 +243,9 @@ namespace GardaTo
         {
           _UI.Invoke(new Action(() =>
             {
+              // A firmware file that could not be read has already closed the dialog and said so.
+              if (!_UpdaterForm.Locked)
+                return;
               _UpdaterForm.Locked = false;
               _UpdaterForm.Close();
               CustomMessageBox.ShowCustomMessageBox(GardaTo.Strings.CollarInstallFailedText,

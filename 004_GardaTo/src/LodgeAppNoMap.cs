@@ -357,6 +357,7 @@ namespace GardaTo
 				TekDLCancelButton.Enabled = false;
 				TekDLCancelButton.Visible = false;
 				_Checker._AppDownloading = false;
+				_Checker._FirmwareDownloading = false;
 			}
 		}
 

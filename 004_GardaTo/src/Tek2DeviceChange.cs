@@ -174,8 +174,8 @@ namespace GardaTo
                         // Shown first because the wait loop below can block for a long time.
                         TekCurrentVersion = Strings.TekHitConnectCaption;
 
-                        // First() throws when no device is found. The catch below then only resets
-                        // the version text, and the install and browse flags keep their values.
+                        // First() throws when no device is found. The catch below then resets the
+                        // version text and the install and browse flags.
                         Tek = Tek2Device.GetAvailableDevices().First();
 
 
@@ -211,6 +211,8 @@ namespace GardaTo
                 catch
                 {
                     TekCurrentVersion = Strings.DeviceTableEmpty;
+                    TekInstall = false;
+                    TekFileBrowse = false;
                 }
             }
         }
@@ -275,8 +277,8 @@ namespace GardaTo
 
         /// <summary>
         /// Builds the device once both labelled paths are known. It then blocks the WMI event
-        /// thread, polling every 1.5 s until the versions file exists, and unlike OnTekConnected it
-        /// does not query the device list again.
+        /// thread, polling every 1.5 s until the versions file exists or the userdata drive is
+        /// gone, and unlike OnTekConnected it does not query the device list again.
         /// </summary>
         private void CheckPaths()
         {
@@ -290,6 +292,8 @@ namespace GardaTo
             //We need to wait until tek 2.0 mounts sync folders
             while (!Tek.isTekSynced())
             {
+                if (!Directory.Exists(_UserDatapath))
+                    return;
                 System.Threading.Thread.Sleep(1500);
             }
 
@@ -423,8 +427,9 @@ namespace GardaTo
                 // COPY_ALLOWED is needed because the temp folder is on another volume.
                 // WRITE_THROUGH returns only once the data is on the device. Without
                 // REPLACE_EXISTING the move fails on an existing name, which the counter avoids.
-                // The return value is not checked.
-                MoveFileEx(newStatusFilePath, destStatusFilePath, MoveFileFlags.MOVEFILE_COPY_ALLOWED | MoveFileFlags.MOVEFILE_WRITE_THROUGH);
+                // A failed move leaves no temporary file behind.
+                if (!MoveFileEx(newStatusFilePath, destStatusFilePath, MoveFileFlags.MOVEFILE_COPY_ALLOWED | MoveFileFlags.MOVEFILE_WRITE_THROUGH))
+                    File.Delete(newStatusFilePath);
 
                 // Advances whenever no exception was thrown, even if MoveFileEx returned false.
                 _TimesWritten++;

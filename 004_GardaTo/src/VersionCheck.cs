@@ -282,6 +282,8 @@ namespace GardaTo {
                 }
             } catch (Exception) {
                 NoDownload(type);
+            } finally {
+                if (_Reader != null) _Reader.Close();
             }
         }
 
@@ -294,6 +296,9 @@ namespace GardaTo {
                     }
                 }
             } catch (Exception) { }
+            finally {
+                if (_Reader != null) _Reader.Close();
+            }
         }
 
 
@@ -395,7 +400,7 @@ namespace GardaTo {
         private void DownloadComplete(object sender, AsyncCompletedEventArgs e) {
             if (e.Cancelled) {
                 DownloadCanceled((Type) e.UserState);
-            } else {
+            } else if (e.Error == null) {
                 SaveLastDL((Type) e.UserState);
             }
             FinishDL((Type) e.UserState);
@@ -477,6 +482,8 @@ namespace GardaTo {
         private void DownloadProgress(object sender, DownloadProgressChangedEventArgs e) {
             double bytesIn = double.Parse(e.BytesReceived.ToString());
             var totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
+            // A server that sends no length gives -1: there is no percentage to show.
+            if (totalBytes < 0) return;
             var percentage = (bytesIn/totalBytes)*100;
             SetProgress((Type) e.UserState, (int) percentage);
         }
@@ -500,7 +507,7 @@ namespace GardaTo {
         public static bool CheckForInternetConnection() {
             try {
                 var client = new WebClient();
-                client.OpenRead("http://www.google.com");
+                client.OpenRead("http://www.google.com").Close();
                 return true;
             } catch {
                 return false;
