@@ -94,6 +94,8 @@ namespace GardaTo.Tests
             {
                 DeviceInfo info;
                 Assert.False(flasher.Connect(out info));
+                // The using disposes it a second time: nothing is freed twice.
+                flasher.Dispose();
             }
         }
 

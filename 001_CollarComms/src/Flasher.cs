@@ -29,32 +29,38 @@ namespace CollarComms
         /// <summary>
         /// Releases in a fixed order: device first, then hex data and device data (each cleared
         /// with avb before delete), then comm, and the logger last. Only the pointers other than
-        /// m_device are null-checked.
+        /// m_device are null-checked. Each is set to null once freed, so a second release frees
+        /// nothing.
         /// </summary>
         private unsafe void ReleaseNative()
         {
             Module1.delete(m_device);
+            m_device = null;
             DeviceData* m = m_deviceData;
             DeviceData* p = m_hexData;
             if (p != null)
             {
                 Module1.avb(p);
                 Module1.delete(p);
+                m_hexData = null;
             }
             boost.log.v2_mt_nt5.sources.ay* a;
             Comm* obj = m_comm;
             if (m != null) {
                 Module1.avb(m);
                 Module1.delete(m);
+                m_deviceData = null;
             }
             if (obj != null) {
                 Module1.arr(obj);
                 Module1.delete(obj);
+                m_comm = null;
             }
             a = m_logger;
             if (a != null) {
                 Module1.aft((boost.log.v2_mt_nt5.sources.ds*) a);
                 Module1.delete((void*) a); 
+                m_logger = null;
             }
         }      
 
