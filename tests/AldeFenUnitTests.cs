@@ -61,6 +61,8 @@ namespace GardaTo.Tests
                 Assert.Equal("TCP://127.0.0.1:" + unit.Port, c.Device.DevicePath);
                 Assert.Equal(DeviceInfoConstants.AldeFenVendorID, c.Device.VendorID);
                 Assert.Single(c.Manager.ConnectedUsbDevices());
+                // A firmware write that fails leaves the events on.
+                Assert.Throws<FormatException>(() => c.Manager.WriteFirmware(Encoding.ASCII.GetBytes("no firmware"), false, s => { }, () => { }, () => { }));
 
                 unit.Dispose();
                 for (int i = 0; i < 40 && c.Disconnected.Count == 0; i++) Thread.Sleep(50);
@@ -136,7 +138,8 @@ namespace GardaTo.Tests
                 var c = new Connection();
                 var e = Assert.Throws<Exception>(() => c.Manager.BatchWriteTable(Contacts, new Queue<string>(new[] { "i,1" })));
                 Assert.Equal("Error during batch write: Table 1 is version 2, not 3", e.Message);
-                e = Assert.Throws<Exception>(() => c.Manager.BatchWriteTable(Contacts, new Queue<string>(new[] { new string('x', 1100) })));
+                // With its terminator the line is as long as the limit: no batch can hold it.
+                e = Assert.Throws<Exception>(() => c.Manager.BatchWriteTable(Contacts, new Queue<string>(new[] { new string('x', 1020) })));
                 Assert.Equal("Line too long", e.Message);
             }
         }

@@ -1242,10 +1242,8 @@ namespace AldeFen.Common.Devices.Usb
                 // depends on GetBlockCount succeeding.
                 int blockSize = (block != null) ? 512 : 256;
                 // Write progress is reported once per scale (10) chunks, so the step total is the
-                // chunk count plus one extra blockSize, divided by 10. For example, with one
-                // 2000-byte block at 512 bytes per chunk there are 4 chunks, and (4 + 512) / 10 =
-                // 51 steps.
-                int allsteps = ((blocks.Sum((x) => ((x.Data.Length + blockSize - 1) / blockSize)) + blockSize) / scale);
+                // chunk count divided by 10. For example, 45 chunks of 512 bytes give 4 steps.
+                int allsteps = (blocks.Sum((x) => ((x.Data.Length + blockSize - 1) / blockSize)) / scale);
 
                 setUISteps(allsteps);
 

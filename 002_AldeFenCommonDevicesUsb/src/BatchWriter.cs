@@ -145,9 +145,10 @@ namespace AldeFen.Common.Devices.Usb
                 //check if current line is going to be too long anyway
                 //this should never happen because there is no reasonable input that
                 //should be this long
-                if (commandLength > MaxScriptLength)
+                if (commandLength >= MaxScriptLength)
                 {
-                    // A single command that could never fit in any batch stops the whole write.
+                    // A single command that could never fit in any batch, since a batch stays
+                    // under the limit, stops the whole write.
                     // Commands written before it stay on the device.
                     throw new Exception("Line too long");
                 }

@@ -213,7 +213,8 @@ namespace AldeFen.Common.Devices.Usb
                         {
                             // Subscribers run before _device and _aldefenUsb are replaced, so
                             // calls made from inside the handler still use the previous device.
-                            deviceConnected(currentDevices[0]);
+                            if (deviceConnected != null)
+                                deviceConnected(currentDevices[0]);
 
                             _device = currentDevices[0];
 
@@ -418,19 +419,29 @@ namespace AldeFen.Common.Devices.Usb
             // Events are off while the unit resets, so its removal and arrival neither reach
             // subscribers nor replace _device. _connected is still tracked.
             RaiseEvents=false;
-            var retval = _aldefenUsb.WriteFirmware(firmware, inBootLoader, setUISteps, eraseStepCallback, writeStepCallback);
+            var retval = false;
+            try
+            {
+                retval = _aldefenUsb.WriteFirmware(firmware, inBootLoader, setUISteps, eraseStepCallback, writeStepCallback);
+            }
+            finally
+            {
+                // A write that fails or throws turns the events back on.
+                if (!retval)
+                    RaiseEvents = true;
+            }
 
             if (!retval)
                 return false;
 
             //give the device time to reset
+            _log.Debug("Resetting ResetEvent...");
+            // Clears any earlier arrival signal before the connection check, so WaitOne waits for
+            // the next DeviceAdded and an arrival after the check still ends it. It gives up after
+            // 7 seconds and goes on either way.
+            _deviceStateChangeResetEvent.Reset();
             if (!isConnected())
             {
-                _log.Debug("Resetting ResetEvent...");
-                // Clears any earlier arrival signal so WaitOne waits for the next DeviceAdded. It
-                // gives up after 7 seconds and goes on either way.
-                _deviceStateChangeResetEvent.Reset();
-
                 _log.Debug("Device not connected, about to wait for Reset Event...");
                 if (!_deviceStateChangeResetEvent.WaitOne(7000))
                     _log.Debug("ResetEvent timed out. ");
