@@ -86,12 +86,16 @@ namespace AldeFen.Common.Devices.Usb.Windows
 		public void Dispose()
 		{
 			// This affects the shared source, so every other instance loses its notifications as
-			// well.
-			if (_EventSource != null)
+			// well. The source's own thread unregisters and destroys its window before the handle
+			// is released, and the lock keeps a queued removal from disposing it as well.
+			lock (_EventSourceLock)
 			{
-				_EventSource.ReleaseHandle();
-				_EventSource.Dispose();
-				_EventSource = null;
+				if (_EventSource != null)
+				{
+					_EventSource.Dispose();
+					_EventSource.ReleaseHandle();
+					_EventSource = null;
+				}
 			}
 		}
 		#endregion
